@@ -3,7 +3,6 @@ using Microsoft.Web.Services2;
 using System.Data.SqlClient;
 using System.Globalization;
 using EPiServer.Log.Core;
-using EPiServer.Log.Core.Remoting;
 using System.Security.Cryptography.X509Certificates;
 using System.IO;
 namespace EPiTrace.Analyzer
