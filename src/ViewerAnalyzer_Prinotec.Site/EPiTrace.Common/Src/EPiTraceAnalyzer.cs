@@ -46,6 +46,13 @@ namespace EPiTrace.Analyzer {
 			return (SiteValueHolder)_sites[site];
 		}
 
+		/// <summary>
+		/// Called by the Log Service with each log message: stores it for the site of its page URL (field 5)
+		/// </summary>
+		public void ReceiveMessage(IMessage msg) {
+			GetSite(msg.Msg.Split('|')[5]).StoreMessage(msg);
+		}
+
 	}
 
 
