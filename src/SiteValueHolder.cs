@@ -85,7 +85,7 @@ namespace EPiTrace.Analyzer
         {
             get
             {
-                return _maxCount;
+                return _maxRowCount;
             }
         }
 
