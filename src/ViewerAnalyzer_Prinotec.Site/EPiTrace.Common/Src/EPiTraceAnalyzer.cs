@@ -27,7 +27,7 @@ namespace EPiTrace.Analyzer {
 			try {
 				int l =root.IndexOf('/',1);
 				int start=root.StartsWith("/")?1:0;
-				string site = root.Substring(start,l==-1?root.Length-start:l-1);
+				string site = root.Substring(start,l==-1?root.Length-start:l-start);
 				return site;
 			} catch (System.ArgumentOutOfRangeException e) {
 				Log.Debug("11.5.1 Problem getting root node",e);
