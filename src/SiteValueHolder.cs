@@ -144,7 +144,7 @@ namespace EPiTrace.Analyzer
             if (!Directory.Exists(path))
                 Directory.CreateDirectory(path);
 
-            StreamWriter writer = new StreamWriter(path + "\\info.log", true);
+            StreamWriter writer = new StreamWriter(Path.Combine(path, "info.log"), true);
 
             writer.WriteLine("--------------" + DateTime.Now.ToString() + "------------------------");
             writer.Write(entry + "\r\n");
