@@ -446,9 +446,9 @@ namespace EPiTrace.Analyzer
                     i++;
                     if (oldSession == (string)row["Session"] && i > 0)
                     {
-                        if ((((DateTime)row["TimeStamp"]) - time).Seconds < 60 && lastPage != (int)row["PageId"])
+                        if ((time - ((DateTime)row["TimeStamp"])).TotalSeconds < 60 && lastPage != (int)row["PageId"])
                         {
-                            string key = "" + lastPage.ToString() + ";" + row["PageId"].ToString();
+                            string key = "" + row["PageId"].ToString() + ";" + lastPage.ToString();
                             if (routing.ContainsKey(key))
                             {
                                 int val = (int)routing[key];

@@ -353,10 +353,10 @@ namespace EPiTrace.Analyzer
 					rowCount++;
 					if (lastSession==(string)row["Session"] && rowCount>0) 
 					{
-						TimeSpan diff=(DateTime)row["TimeStamp"]-lastStamp;
-						if (diff.Seconds<60 && lastPageId!=(int)row["PageId"]) 
+						TimeSpan diff=lastStamp-(DateTime)row["TimeStamp"];
+						if (diff.TotalSeconds<60 && lastPageId!=(int)row["PageId"]) 
 						{
-							string key=lastPageId.ToString()+";"+row["PageId"].ToString();
+							string key=row["PageId"].ToString()+";"+lastPageId.ToString();
 							if (stats.ContainsKey(key)) 
 							{
 								int val=(int)stats[key];
