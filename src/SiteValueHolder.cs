@@ -140,7 +140,7 @@ namespace EPiTrace.Analyzer
 
         public static void WriteToLog(string entry)
         {
-            string path = AppDomain.CurrentDomain.BaseDirectory + "EPiTrace/temp";
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EPiTrace/temp");
             if (!Directory.Exists(path))
                 Directory.CreateDirectory(path);
 
