@@ -141,19 +141,19 @@ namespace EPiTrace.Analyzer
 
 				for (TimeItem timeItem=site.Requests.Head;timeItem!=null && timeItem.Time>time;timeItem=timeItem.Next) 
 				{
-					Hashtable statsExt;
+					Hashtable usersUsedPerHour;
 					if (stats.Contains(timeItem.Time.Hour)) 
 					{
-						statsExt=(Hashtable)stats[timeItem.Time.Hour];
+						usersUsedPerHour=(Hashtable)stats[timeItem.Time.Hour];
 					} 
 					else 
 					{
-						statsExt=new Hashtable();
-						stats[timeItem.Time.Hour]=statsExt;
+						usersUsedPerHour=new Hashtable();
+						stats[timeItem.Time.Hour]=usersUsedPerHour;
 					}
 					User user=new User(((Request)timeItem.Item).UserSid,((Request)timeItem.Item).RemoteHost);
-					if (!statsExt.Contains(user))
-					statsExt[user]=1;
+					if (!usersUsedPerHour.Contains(user))
+					usersUsedPerHour[user]=1;
 				}
                 System.Data.DataRow dr;
 				IDictionaryEnumerator statsEnumerator=stats.GetEnumerator();

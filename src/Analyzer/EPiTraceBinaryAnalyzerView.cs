@@ -127,20 +127,20 @@ namespace EPiTrace.Analyzer
 
                 for (TimeItem item = site.Requests.Head; item != null && item.Time > oneDayAgo; item = item.Next)
                 {
-                    Hashtable useresUsedPerHour;
+                    Hashtable usersUsedPerHour;
                     if (statistics.Contains(item.Time.Hour))
-                        useresUsedPerHour = (Hashtable)statistics[item.Time.Hour];
+                        usersUsedPerHour = (Hashtable)statistics[item.Time.Hour];
                     else
                     {
-                        useresUsedPerHour = new Hashtable();
-                        statistics[item.Time.Hour] = useresUsedPerHour;
+                        usersUsedPerHour = new Hashtable();
+                        statistics[item.Time.Hour] = usersUsedPerHour;
                     }
 
                     Request request = (Request)item.Item;                    
                     User user = new User(request.UserSid, request.RemoteHost);
                     
-                    if (!useresUsedPerHour.Contains(user))
-                        useresUsedPerHour[user] = 1;
+                    if (!usersUsedPerHour.Contains(user))
+                        usersUsedPerHour[user] = 1;
                 }
 
                 IDictionaryEnumerator e = statistics.GetEnumerator();
@@ -172,11 +172,11 @@ namespace EPiTrace.Analyzer
         public DataSet LastTenClients(string root)
         {
             DateTime start = DateTime.Now;
-            DataTable hours = new DataTable();
-            hours.Locale = CultureInfo.InvariantCulture;
-            hours.Columns.Add("UserSid", typeof(int));
-            hours.Columns.Add("RemoteHost", typeof(string));
-            hours.Columns.Add("TimeStamp", typeof(DateTime));
+            DataTable clients = new DataTable();
+            clients.Locale = CultureInfo.InvariantCulture;
+            clients.Columns.Add("UserSid", typeof(int));
+            clients.Columns.Add("RemoteHost", typeof(string));
+            clients.Columns.Add("TimeStamp", typeof(DateTime));
             try
             {
                 Hashtable recentUsers = new Hashtable();
@@ -188,14 +188,14 @@ namespace EPiTrace.Analyzer
                 }
 
                 IDictionaryEnumerator e = recentUsers.GetEnumerator();
-                while (e.MoveNext() && hours.Rows.Count < site.MaxRowCount)
+                while (e.MoveNext() && clients.Rows.Count < site.MaxRowCount)
                 {
-                    DataRow row = hours.NewRow();
+                    DataRow row = clients.NewRow();
                     User user = (User)e.Key;
                     row["UserSid"] = user.UserSid;
                     row["RemoteHost"] = user.RemoteHost;
                     row["TimeStamp"] = (DateTime)e.Value;
-                    hours.Rows.Add(row);
+                    clients.Rows.Add(row);
                 }
             }
             catch (Exception ex)
@@ -203,7 +203,7 @@ namespace EPiTrace.Analyzer
                 _log.Error(String.Format("Time:{0}", DateTime.Now.ToString()), ex);
             }
             DataSet dset = new DataSet();
-            dset.Tables.Add(hours);
+            dset.Tables.Add(clients);
             if (_log.IsDebugEnabled)
                 _log.Debug(String.Format("LastTenClients, request time {0}ms", (DateTime.Now - start).TotalMilliseconds));
             return dset;
@@ -227,8 +227,8 @@ namespace EPiTrace.Analyzer
                 doc.LoadXml(inputXml);
                 XmlNode node = doc.SelectSingleNode("/root/siteroot");
                 string root = node.InnerText;
-                XmlNode inode = doc.SelectSingleNode("/root/index");
-                int index = int.Parse(inode.InnerText);
+                XmlNode indexNode = doc.SelectSingleNode("/root/index");
+                int index = int.Parse(indexNode.InnerText);
                 
 
                 SiteValueHolder site = ((EPiTraceAnalyzer)Analyzer).GetSite(root);
@@ -274,10 +274,10 @@ namespace EPiTrace.Analyzer
                 doc.LoadXml(inputXml);
                 XmlNode node = doc.SelectSingleNode("/root/siteroot");
                 string root = node.InnerText;
-                XmlNode inode = doc.SelectSingleNode("/root/startindex");
-                int start_index = int.Parse(inode.InnerText);
-                XmlNode inode2 = doc.SelectSingleNode("/root/stopindex");
-                int stop_index = int.Parse(inode2.InnerText);
+                XmlNode startNode = doc.SelectSingleNode("/root/startindex");
+                int start_index = int.Parse(startNode.InnerText);
+                XmlNode stopNode = doc.SelectSingleNode("/root/stopindex");
+                int stop_index = int.Parse(stopNode.InnerText);
                 
 
                 SiteValueHolder site = ((EPiTraceAnalyzer)Analyzer).GetSite(root);
@@ -327,8 +327,8 @@ namespace EPiTrace.Analyzer
                 doc.LoadXml(inputXml);
                 XmlNode node = doc.SelectSingleNode("/root/siteroot");
                 string root = node.InnerText;
-                XmlNode inode = doc.SelectSingleNode("/root/timestamp");
-                DateTime ts = DateTime.Parse(inode.InnerText);
+                XmlNode timestampNode = doc.SelectSingleNode("/root/timestamp");
+                DateTime ts = DateTime.Parse(timestampNode.InnerText);
 
 
                 SiteValueHolder site = ((EPiTraceAnalyzer)Analyzer).GetSite(root);
@@ -375,10 +375,10 @@ namespace EPiTrace.Analyzer
                 doc.LoadXml(inputXml);
                 XmlNode node = doc.SelectSingleNode("/root/siteroot");
                 string root = node.InnerText;
-                XmlNode inode = doc.SelectSingleNode("/root/timestampstart");
-                DateTime start_ts = DateTime.Parse(inode.InnerText);
-                XmlNode inode2 = doc.SelectSingleNode("/root/timestampstop");
-                DateTime stop_ts = DateTime.Parse(inode2.InnerText);
+                XmlNode startNode = doc.SelectSingleNode("/root/timestampstart");
+                DateTime start_ts = DateTime.Parse(startNode.InnerText);
+                XmlNode stopNode = doc.SelectSingleNode("/root/timestampstop");
+                DateTime stop_ts = DateTime.Parse(stopNode.InnerText);
 
 
                 SiteValueHolder site = ((EPiTraceAnalyzer)Analyzer).GetSite(root);
@@ -462,19 +462,19 @@ namespace EPiTrace.Analyzer
                     time = (DateTime)row["TimeStamp"];
                     lastPage = (int)row["PageId"];
                 }
-                DataTable rawRoutsData = new DataTable();
-                rawRoutsData.Columns.Add("key", typeof(string));
-                rawRoutsData.Columns.Add("count", typeof(int));
+                DataTable rawRoutesData = new DataTable();
+                rawRoutesData.Columns.Add("key", typeof(string));
+                rawRoutesData.Columns.Add("count", typeof(int));
 
 
                 foreach (string v in routing.Keys)
                 {
-                    rawRoutsData.Rows.Add(v, routing[v]);
-                    if (rawRoutsData.Rows.Count >= site.MaxRowCount)
+                    rawRoutesData.Rows.Add(v, routing[v]);
+                    if (rawRoutesData.Rows.Count >= site.MaxRowCount)
                         break;
                 }
 
-                view = new DataView(rawRoutsData, "", "count DESC", DataViewRowState.Unchanged | DataViewRowState.CurrentRows);
+                view = new DataView(rawRoutesData, "", "count DESC", DataViewRowState.Unchanged | DataViewRowState.CurrentRows);
 
                 i = 0;
                 foreach (DataRowView row in view)

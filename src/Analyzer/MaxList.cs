@@ -55,7 +55,7 @@ namespace EPiTrace.Analyzer
         private TimeItem _head;
         private TimeItem _tail;
         private int _maxCount;
-        private int _treshhold;
+        private int _maxAgeInHours;
 
         public int Count
         {
@@ -66,7 +66,7 @@ namespace EPiTrace.Analyzer
         public MaxList(int maxCount, int maxAgeInHours)
         {
             _maxCount = maxCount;
-            _treshhold = maxAgeInHours;
+            _maxAgeInHours = maxAgeInHours;
         }
 
         public TimeItem Head
@@ -123,9 +123,9 @@ namespace EPiTrace.Analyzer
 
         protected void RemoveTailByTime()
         {
-            if (_treshhold == Max)
+            if (_maxAgeInHours == Max)
                 return;
-            DateTime timeCheck = DateTime.Now.AddHours(-_treshhold);
+            DateTime timeCheck = DateTime.Now.AddHours(-_maxAgeInHours);
             TimeItem item = _tail;
             while (item != null && item.Time <= timeCheck)
             {
