@@ -116,12 +116,6 @@ namespace EPiTrace.Analyzer
         /// <param name="msg"></param>
         public void StoreMessage(IMessage msg)
         {
-            string[] components = msg.Msg.Split('|');
-
-            int sid = Convert.ToInt32(components[3], CultureInfo.InvariantCulture);
-            string referrer = components[4];
-            string url = components[6];
-
             _users.Add(new TimeItem(msg.Time, new User(msg)));
 
             if (_nextId < int.MaxValue)
