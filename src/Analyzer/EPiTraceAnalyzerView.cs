@@ -83,8 +83,8 @@ namespace EPiTrace.Analyzer
                 while(statsEnumerator.MoveNext() && info.Rows.Count<site.MaxRowCount) 
 				{
                     dr = info.NewRow();
-                    dr["Hour"]=(int)statsEnumerator.Key;
-                    dr["Count"]=(int)statsEnumerator.Value;
+                    dr["Hour"]=statsEnumerator.Key;
+                    dr["Count"]=statsEnumerator.Value;
 					info.Rows.Add(dr);
 				}
 			} catch (Exception e) {
@@ -160,7 +160,7 @@ namespace EPiTrace.Analyzer
                 while (statsEnumerator.MoveNext() && info.Rows.Count<site.MaxRowCount) 
 				{
                     dr = info.NewRow();
-                    dr["Hour"]=(int)statsEnumerator.Key;
+                    dr["Hour"]=statsEnumerator.Key;
 					dr["Count"]=((Hashtable)statsEnumerator.Value).Count;	
 					info.Rows.Add(dr);
 				}
@@ -209,7 +209,7 @@ namespace EPiTrace.Analyzer
 					User user=(User)(last10Enumerator.Key);
 					dr["UserSid"]=user.UserSid;
 					dr["RemoteHost"]=user.RemoteHost;
-					dr["TimeStamp"]=(DateTime)(last10Enumerator.Value);
+					dr["TimeStamp"]=last10Enumerator.Value;
 					info.Rows.Add(dr);
 				}
 			} catch (Exception e) {
@@ -359,8 +359,7 @@ namespace EPiTrace.Analyzer
 							string key=row["PageId"].ToString()+";"+lastPageId.ToString();
 							if (stats.ContainsKey(key)) 
 							{
-								int val=(int)stats[key];
-								stats[key]=val+1;
+								stats[key]=(int)stats[key]+1;
 							} 
 							else 
 							{
@@ -387,12 +386,10 @@ namespace EPiTrace.Analyzer
 			
 				rawDataView=new DataView(rawData,"","count DESC",DataViewRowState.CurrentRows);
 			
-				rowCount=0;
 				foreach (DataRowView row in rawDataView) 
 				{
 					string[] columns=row["key"].ToString().Split(';');
 					table.Rows.Add(new object[]{columns[0],columns[1],row["count"]});
-					rowCount++;
 				}
 			} catch (Exception e) {
 				_log.Error(string.Format("Time:{0}",DateTime.Now.ToString()),e);

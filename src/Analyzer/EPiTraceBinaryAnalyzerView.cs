@@ -96,7 +96,7 @@ namespace EPiTrace.Analyzer
             int hits = 0;
             try
             {
-                SiteValueHolder site = ((EPiTraceAnalyzer)(this.Analyzer)).GetSite(root);
+                SiteValueHolder site = ((EPiTraceAnalyzer)Analyzer).GetSite(root);
                 
                 DateTime oneHourAgo = DateTime.Now.AddHours(-1);
                 for (TimeItem item = site.Users.Head; item != null && item.Time > oneHourAgo; item = item.Next)
@@ -194,7 +194,7 @@ namespace EPiTrace.Analyzer
                     User user = (User)e.Key;
                     row["UserSid"] = user.UserSid;
                     row["RemoteHost"] = user.RemoteHost;
-                    row["TimeStamp"] = (DateTime)e.Value;
+                    row["TimeStamp"] = e.Value;
                     clients.Rows.Add(row);
                 }
             }
@@ -448,11 +448,10 @@ namespace EPiTrace.Analyzer
                     {
                         if ((time - ((DateTime)row["TimeStamp"])).TotalSeconds < 60 && lastPage != (int)row["PageId"])
                         {
-                            string key = "" + row["PageId"].ToString() + ";" + lastPage.ToString();
+                            string key = row["PageId"].ToString() + ";" + lastPage.ToString();
                             if (routing.ContainsKey(key))
                             {
-                                int val = (int)routing[key];
-                                routing[key] = val + 1;
+                                routing[key] = (int)routing[key] + 1;
                             }
                             else
                                 routing[key] = 1;
@@ -476,12 +475,10 @@ namespace EPiTrace.Analyzer
 
                 view = new DataView(rawRoutesData, "", "count DESC", DataViewRowState.Unchanged | DataViewRowState.CurrentRows);
 
-                i = 0;
                 foreach (DataRowView row in view)
                 {
                     string[] temp = row["key"].ToString().Split(';');
                     routes.Rows.Add(temp[0], temp[1], row["count"]);
-                    i++;
                 }
 
             }

@@ -40,10 +40,10 @@ namespace EPiTrace.Analyzer
                 if (_curr == null)
                 {
                     _curr = _list.Head;
-                    return _curr == null ? false : true;
+                    return _curr != null;
                 }
                 _curr = _curr.Next;
-                return _curr == null ? false : true;
+                return _curr != null;
             }
 
             #endregion
