@@ -22,7 +22,7 @@ namespace EPiTrace.Analyzer
 			this.Session = message[4];
 			this.TimeStamp = msg.Time;
 			this.PageId = int.Parse(message[2]);
-			this.RemoteHost = message[6];
+			this.RemoteHost = message[SiteValueHolder.REMOTE_HOST];
 		}
 	}
 
@@ -35,7 +35,7 @@ namespace EPiTrace.Analyzer
         {
             string[] message = msg.Msg.Split('|');
             this.UserSid = Convert.ToInt32(message[3], CultureInfo.InvariantCulture);
-            this.RemoteHost = message[6];
+            this.RemoteHost = message[SiteValueHolder.REMOTE_HOST];
         }
 
         internal User(int userSid, string remoteHost)
