@@ -397,14 +397,12 @@ namespace EPiTrace.Analyzer
 			DataSet retVal = new DataSet();
 			retVal.Tables.Add(table);
 			site.HighWay=new HighWayHolder(retVal,DateTime.Now);
+			if(_log.IsDebugEnabled)
 			{
-				if(_log.IsDebugEnabled)
-				{
-					TimeSpan timeUsed=DateTime.Now-start;
-					_log.Debug(string.Format("GetHighWay, none cached, request time {0}ms",timeUsed.TotalMilliseconds));
-				}
-				return retVal;
+				TimeSpan timeUsed=DateTime.Now-start;
+				_log.Debug(string.Format("GetHighWay, none cached, request time {0}ms",timeUsed.TotalMilliseconds));
 			}
+			return retVal;
 		}
 		private DataTable GetRawData(SiteValueHolder site) 
 		{
