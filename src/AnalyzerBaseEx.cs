@@ -87,7 +87,7 @@ namespace EPiServer.Log.Core
 				return;
 			}
 			//else
-			pi.SetValue(t, this, null);
+			pi.SetValue(null, this, null);
 				
 			RemotingConfiguration.RegisterWellKnownServiceType(t, objectUri, WellKnownObjectMode.Singleton);
 		}
